@@ -250,7 +250,14 @@ namespace DraroLio
             root.SetColumnSpan(status, 2);
 
             // ─── Event handlers ───
-            _btnBackToDiag.Click += delegate { ShowDiagnosticPage(); };
+            _btnBackToDiag.Click += delegate
+            {
+                // Results found in simple mode come along to the result page.
+                SimpleDiagForm simple = _embeddedForm as SimpleDiagForm;
+                List<DiagnosticResult> simpleResults = simple == null ? null : simple.GetResultsSnapshot();
+                if (simpleResults != null && simpleResults.Count > 0) ImportResults(simpleResults);
+                else ShowDiagnosticPage();
+            };
             _btnFull.Click += delegate
             {
                 ClearAndRun("全面诊断", delegate() { _engine.RunFull(); });

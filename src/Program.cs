@@ -9,6 +9,39 @@ using Microsoft.Win32;
 
 namespace DraroLio
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Services.Logger.Info("App", "程序启动");
+            Services.IntegrityCheckResult integrity = Services.AppIntegrityService.CheckLocalEnvironment();
+            // The integrity check only warns; the program goes on.
+            if (integrity.IsSuspicious)
+                MessageBox.Show(integrity.Message, AppBrand.WithContact("安全提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+            if (!Services.AppAuthService.TryAutoLogin().Success)
+            {
+                using (var login = new LoginForm(Services.AppAuthService.GetSavedUsername()))
+                {
+                    if (login.ShowDialog() != DialogResult.OK)
+                    {
+                        Services.Logger.Info("App", "未登录，程序退出");
+                        return;
+                    }
+                }
+            }
+            if (!IntroTourForm.HasToured())
+            {
+                using (var tour = new IntroTourForm()) tour.ShowDialog();
+            }
+            Application.Run(new MainForm());
+            Services.Logger.Info("App", "程序退出");
+        }
+    }
+
     public sealed class LoginForm : Form
     {
         private TextBox _txtUsername;

@@ -17,9 +17,10 @@ namespace DraroLio.Services
     /// </summary>
     public static class AppAuthService
     {
-        private const string BaseUrl = "https://api.diag.example/public/";
-        private const string LoginUrl = BaseUrl + "api.php?action=app_login";
-        private const string AutoLoginUrl = BaseUrl + "api.php?action=auto_login";
+        // DRAROLIO_API_BASE points the client at another account server, such as a test one.
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRAROLIO_API_BASE") ?? "https://api.diag.example/public/";
+        private static readonly string LoginUrl = BaseUrl + "api.php?action=app_login";
+        private static readonly string AutoLoginUrl = BaseUrl + "api.php?action=auto_login";
         /// <summary>
         /// A successful server check is trusted for 300 seconds, so repeated session checks within
         /// five minutes make no network call.
