@@ -130,9 +130,9 @@ namespace DraroLio.Services
                 AppAuthResult result = ParseLoginResponse(json, "自动登录失败");
                 if (result.Success)
                 {
-                    // A successful check rewrites the saved file with the data the server
-                    // returned, which may include a refreshed token or expiry.
-                    SaveSession(result.Session);
+                    // A successful check refreshes the saved file, where one is kept, with the
+                    // data the server returned, which may include a refreshed token or expiry.
+                    if (File.Exists(SessionPath)) SaveSession(result.Session);
                     CurrentSession = result.Session;
                     _lastVerifiedUtc = DateTime.UtcNow;
                 }

@@ -1044,9 +1044,8 @@ namespace DraroLio.Services
             
             // 1. 网卡协商速率分析
             long linkSpeedMbps = 0;
-            // Any non-empty SSID counts as Wi-Fi here, even when IsRealWifiSsid would reject it
-            // for display.
-            bool isWifi = !string.IsNullOrEmpty(s.WifiSsid);
+            // The bracketed placeholder of a wired PC is no SSID, so only a real one counts as Wi-Fi.
+            bool isWifi = NetworkInfoService.IsRealWifiSsid(s.WifiSsid);
             try
             {
                 // 解析协商速率，如 "100 Mbps" 或 "1 Gbps"
@@ -1822,7 +1821,7 @@ namespace DraroLio.Services
                     sb.AppendLine("加载耗时：" + httpMs.ToString("0.0") + "ms");
                     httpSpeedKBps = -1;
                     // 小页面无法直接算速度，用"加载耗时"作为快慢判断依据
-                    sb.AppendLine("下载速度：页面较小(" + (totalBytes / 1024.0).ToString("0.1") + " KB)，不计算速度，以加载耗时为准");
+                    sb.AppendLine("下载速度：页面较小(" + (totalBytes / 1024.0).ToString("0.0") + " KB)，不计算速度，以加载耗时为准");
                 }
             }
             catch (Exception ex)
@@ -2130,7 +2129,7 @@ namespace DraroLio.Services
                 var nat = StunClient.DetectNatType(s.PublicIp);
                 CheckStatus nStat = string.IsNullOrEmpty(nat.NatType) ? CheckStatus.Info : CheckStatus.Ok;
                 SimpleConclusion nConc = null;
-                if (nat.NatType != null && nat.NatType.IndexOf("对称") >= 0)
+                if (nat.NatType != null && nat.NatType.StartsWith("对称", StringComparison.Ordinal))
                 {
                     nConc = new SimpleConclusion { ShortTitle = "对称NAT", Cause = "检测到对称NAT，P2P/视频通话/游戏联机可能受限。", Solution = "1. 联系运营商询问是否可改桥接\r\n2. 路由器开启UPnP\r\n3. 必要时申请公网IP" };
                 }

@@ -26,7 +26,7 @@ namespace DraroLio.Services
                 {
                     // These modules become Info with Normal priority, which removes them from
                     // problem counts and from the top-five summary.
-                    if (r.Module == "DNS" || r.Module == "外网" || r.Module == "应用连通性")
+                    if (r.Module == "DNS" || r.Module == "外网连通" || r.Module == "常用 APP")
                     {
                         r.Status = CheckStatus.Info;
                         r.Summary = "未获取到本机 IP，跳过此项（" + r.Summary + "）";
@@ -52,7 +52,7 @@ namespace DraroLio.Services
             // 3. 省电检测：虚拟网卡可能误判
             if (snapshot != null)
             {
-                foreach (DiagnosticResult r in results.Where(x => x.Module == "高级" && x.Name.Contains("省电")))
+                foreach (DiagnosticResult r in results.Where(x => x.Module == "定时掉线专项" && x.Name.Contains("省电")))
                 {
                     // A null AdapterName would throw here; the check only runs when a snapshot is
                     // present.

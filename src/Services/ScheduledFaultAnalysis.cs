@@ -144,7 +144,7 @@ namespace DraroLio.Services
         {
             var disc = report.Events.Where(e => e.IsDisconnect).ToList();
             // Fewer than three disconnects gives one "too few samples" entry and no weekday
-            // entries. RankCauses relies on that entry not containing "高发".
+            // entries. RankCauses relies on that entry not containing "高发集中".
             if (disc.Count < 3) { report.HourHotspots.Add("仅" + disc.Count + "次断开记录，样本不足，无法判断时段规律。"); return; }
 
             int total = disc.Count;
@@ -366,9 +366,9 @@ namespace DraroLio.Services
             var causes = new List<string>();
             var disc = report.Events.Where(e => e.IsDisconnect).ToList();
 
-            // Only the first hour entry is checked, and it is the busiest hotspot. The
-            // sample-too-small message and the scattered-events message do not contain "高发".
-            if (report.HourHotspots.Count > 0 && report.HourHotspots[0].Contains("高发"))
+            // Only the first hour entry is checked, and it is the busiest hotspot. Only a hotspot
+            // entry says "高发集中"; the scattered-events message says "未发现明显高发时段".
+            if (report.HourHotspots.Count > 0 && report.HourHotspots[0].Contains("高发集中"))
                 causes.Add("高。在固定时段高发掉线：" + report.HourHotspots[0] + "，优先排查时段性家电（微波炉2.4G干扰、空调/取暖器等大功率电源启停）、定时抢单/定时同步任务、ISP定时维护等。");
 
             if (report.DhcpRenewalNote.IndexOf("异常", StringComparison.OrdinalIgnoreCase) >= 0)
