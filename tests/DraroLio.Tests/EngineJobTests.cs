@@ -43,6 +43,22 @@ namespace DraroLio.Tests
         }
 
         [Fact]
+        public void AFullConeNatGetsNoSymmetricNatConclusion()
+        {
+            Host.WindowsState();
+            string responder = System.IO.Path.Combine(Host.RepoRoot, "tests", "DraroLio.Tests", "stun_responder.py");
+            using (System.Diagnostics.Process stun = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", "netns exec dl-gw python3 \"" + responder + "\" 3478 60") { UseShellExecute = false }))
+            {
+                System.Threading.Thread.Sleep(1000);
+                typeof(DiagnosticEngine).GetMethod("RunAdvancedChecks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Host.Engine(_results), new object[] { Wired() });
+                stun.Kill();
+            }
+            DiagnosticResult nat = Host.Row(_results, "NAT", "NAT 类型");
+            Assert.StartsWith("非对称NAT", nat.Summary);
+            Assert.Null(nat.Simple);
+        }
+
+        [Fact]
         public void LiveAndAppleSpecialStatesItsLimitsAndChecksTheLan()
         {
             Host.ExampleState();
