@@ -52,7 +52,7 @@ namespace DraroLio {
             root.Controls.Add(_log,0,5);
             _test.Click+=delegate { RunTest(false); }; _optimize.Click+=delegate { ApplyOptimization(); }; _restore.Click+=delegate { RestoreOptimization(); };
         }
-        static Button MakeButton(string text,Color color,int width){ return new Button{Text=text,Width=width,Height=34,Margin=new Padding(0,4,10,0),FlatStyle=FlatStyle.Flat,FlatAppearance={BorderSize=0},BackColor=color,ForeColor=Color.White,Font=new Font("Microsoft YaHei UI",9,FontStyle.Bold)}; }
+        internal static Button MakeButton(string text,Color color,int width){ return new Button{Text=text,Width=width,Height=34,Margin=new Padding(0,4,10,0),FlatStyle=FlatStyle.Flat,FlatAppearance={BorderSize=0},BackColor=color,ForeColor=Color.White,Font=new Font("Microsoft YaHei UI",9,FontStyle.Bold)}; }
         static void AddMetric(TableLayoutPanel parent,int column,string title,out Label value){
             var panel=new Panel{Dock=DockStyle.Fill,BackColor=Color.White,Margin=new Padding(4),Padding=new Padding(10,6,10,6)};
             var label=new Label{Dock=DockStyle.Top,Height=24,Text=title,ForeColor=UiTheme.MutedText,TextAlign=ContentAlignment.MiddleLeft};

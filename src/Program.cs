@@ -22,16 +22,10 @@ namespace DraroLio
             if (integrity.IsSuspicious)
                 MessageBox.Show(integrity.Message, AppBrand.WithContact("安全提示"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-            if (!Services.AppAuthService.TryAutoLogin().Success)
+            if (!Services.AppAuthService.TryAutoLogin().Success && !AuthUi.PromptLogin(null))
             {
-                using (var login = new LoginForm(Services.AppAuthService.GetSavedUsername()))
-                {
-                    if (login.ShowDialog() != DialogResult.OK)
-                    {
-                        Services.Logger.Info("App", "未登录，程序退出");
-                        return;
-                    }
-                }
+                Services.Logger.Info("App", "未登录，程序退出");
+                return;
             }
             if (!IntroTourForm.HasToured())
             {
