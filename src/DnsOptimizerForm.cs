@@ -330,9 +330,9 @@ namespace DraroLio
                 e.AvgRttMs = avg; e.LastRttMs = avg; e.LastTestTime = DateTime.Now;
                 if (avg > 0) e.SuccessCount++; else e.FailCount++;
                 // Control updates must run on the UI thread, so the results return through
-                // BeginInvoke. SetBusy(false) runs only there, keeping the buttons disabled until
-                // the list is redrawn.
-                BeginInvoke(new Action(delegate { LoadServers(); SetBusy(false); _stStatus.Text = e.Ip + " 测试完成：" + (avg > 0 ? avg.ToString("0.0") + " ms" : "不可用"); }));
+                // SafeInvoke, which drops them once the window is closed. SetBusy(false) runs only
+                // there, keeping the buttons disabled until the list is redrawn.
+                SafeInvoke(new Action(delegate { LoadServers(); SetBusy(false); _stStatus.Text = e.Ip + " 测试完成：" + (avg > 0 ? avg.ToString("0.0") + " ms" : "不可用"); }));
             }) { IsBackground = true }.Start();
         }
 
@@ -345,8 +345,8 @@ namespace DraroLio
             {
                 // The callback fires once per server on the worker thread. Each status update is
                 // marshalled separately, so the status line shows the last server tested.
-                DnsOptimizerService.TestAll(3, 2000, delegate (DnsOptimizerService.DnsServerEntry e) { BeginInvoke(new Action(delegate { _stStatus.Text = "已测：" + e.Ip + " " + (e.AvgRttMs > 0 ? e.AvgRttMs.ToString("0.0") + " ms" : "不可用"); })); });
-                BeginInvoke(new Action(delegate { LoadServers(); SetBusy(false); _stStatus.Text = "全部测试完成，已按速度排序"; }));
+                DnsOptimizerService.TestAll(3, 2000, delegate (DnsOptimizerService.DnsServerEntry e) { SafeInvoke(new Action(delegate { _stStatus.Text = "已测：" + e.Ip + " " + (e.AvgRttMs > 0 ? e.AvgRttMs.ToString("0.0") + " ms" : "不可用"); })); });
+                SafeInvoke(new Action(delegate { LoadServers(); SetBusy(false); _stStatus.Text = "全部测试完成，已按速度排序"; }));
             }) { IsBackground = true }.Start();
         }
 
@@ -360,7 +360,7 @@ namespace DraroLio
             new Thread(delegate ()
             {
                 DnsOptimizerService.SmartSwitchResult r = DnsOptimizerService.SmartSwitch(3, 2000, null);
-                BeginInvoke(new Action(delegate
+                SafeInvoke(new Action(delegate
                 {
                     // Reload the list and the current-DNS label first, so the "当前" marker reflects
                     // the switch before the message box blocks.
@@ -386,12 +386,12 @@ namespace DraroLio
                 // button, so the one-click path finishes sooner.
                 DnsOptimizerService.SmartSwitchResult r = DnsOptimizerService.SmartSwitch(2, 1800, delegate (DnsOptimizerService.DnsServerEntry e)
                 {
-                    BeginInvoke(new Action(delegate
+                    SafeInvoke(new Action(delegate
                     {
                         _lblAdvice.Text = "正在测试 " + e.Ip + "，结果：" + (e.AvgRttMs > 0 ? e.AvgRttMs.ToString("0.0") + " ms" : "不可用");
                     }));
                 });
-                BeginInvoke(new Action(delegate
+                SafeInvoke(new Action(delegate
                 {
                     LoadServers();
                     RefreshCurrentDns();
@@ -429,7 +429,7 @@ namespace DraroLio
             new Thread(delegate ()
             {
                 DnsOptimizerService.ApplyResult r = DnsOptimizerService.ApplyDns(e.Ip, null);
-                BeginInvoke(new Action(delegate { LoadServers(); RefreshCurrentDns(); SetBusy(false); MessageBox.Show(this, r.Message, "应用 DNS", MessageBoxButtons.OK, r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning); }));
+                SafeInvoke(new Action(delegate { LoadServers(); RefreshCurrentDns(); SetBusy(false); MessageBox.Show(this, r.Message, "应用 DNS", MessageBoxButtons.OK, r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning); }));
             }) { IsBackground = true }.Start();
         }
 
@@ -441,7 +441,7 @@ namespace DraroLio
             new Thread(delegate ()
             {
                 DnsOptimizerService.ApplyResult r = DnsOptimizerService.ResetDns();
-                BeginInvoke(new Action(delegate { LoadServers(); RefreshCurrentDns(); SetBusy(false); MessageBox.Show(this, r.Message, "恢复 DHCP", MessageBoxButtons.OK, r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning); }));
+                SafeInvoke(new Action(delegate { LoadServers(); RefreshCurrentDns(); SetBusy(false); MessageBox.Show(this, r.Message, "恢复 DHCP", MessageBoxButtons.OK, r.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning); }));
             }) { IsBackground = true }.Start();
         }
 
@@ -497,10 +497,10 @@ namespace DraroLio
 
         private void OnAutoSwitched(string newDnsIp, string reason)
         {
-            // This runs on the monitor's thread too, with the same guard as OnMonitorSample but
-            // without the catch.
+            // This runs on the monitor's thread too, with the same guard as OnMonitorSample and a
+            // post that is dropped if the handle goes in between.
             if (IsDisposed || !IsHandleCreated) return;
-            BeginInvoke(new Action(delegate { _txtMonitor.AppendText("[自动切换] " + reason + " -> " + newDnsIp + "\r\n"); RefreshCurrentDns(); }));
+            SafeInvoke(new Action(delegate { _txtMonitor.AppendText("[自动切换] " + reason + " -> " + newDnsIp + "\r\n"); RefreshCurrentDns(); }));
         }
 
         // ---- 工具 ----
@@ -511,6 +511,16 @@ namespace DraroLio
             // Only the first selected row is used. An item whose Tag is not an entry yields null,
             // which callers treat the same as no selection.
             return _lvDns.SelectedItems[0].Tag as DnsOptimizerService.DnsServerEntry;
+        }
+
+        /// <summary>
+        /// Posts to the UI thread from a worker. A window closed while the worker ran has no handle
+        /// left, so the post is dropped instead of throwing on the worker's thread.
+        /// </summary>
+        private void SafeInvoke(Action action)
+        {
+            if (IsDisposed || !IsHandleCreated) return;
+            try { BeginInvoke(action); } catch { }
         }
 
         /// <summary>
@@ -544,8 +554,10 @@ namespace DraroLio
             f.Controls.AddRange(new Control[] { lbl, tb, ok, cancel });
             f.AcceptButton = ok; f.CancelButton = cancel;
             // Cancel and an empty entry both return "". AddDns treats "" as cancelled. Input is
-            // trimmed, so whitespace alone also counts as cancelled.
-            return f.ShowDialog(owner) == DialogResult.OK ? tb.Text.Trim() : "";
+            // trimmed, so whitespace alone also counts as cancelled. The dialog is disposed once
+            // read, as ShowDialog leaves that to its caller.
+            try { return f.ShowDialog(owner) == DialogResult.OK ? tb.Text.Trim() : ""; }
+            finally { f.Dispose(); }
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

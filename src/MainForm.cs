@@ -26,6 +26,7 @@ namespace DraroLio
         private TextBox _log;
         private ToolStripStatusLabel _stIp, _stGateway, _stDns, _stPublic, _stCount;
         private System.Windows.Forms.Timer _timer;
+        private ContextMenuStrip _repairMenu;
         private DateTime _diagStart;
 
         public MainForm()
@@ -556,6 +557,7 @@ namespace DraroLio
                 btnQuick.Click += delegate
                 {
                     ContextMenuStrip menu = new ContextMenuStrip();
+                    dlg.Disposed += delegate { menu.Dispose(); };
                     string[] urls = { "github.com", "www.baidu.com", "www.bilibili.com", "www.taobao.com", "stackoverflow.com", "www.google.com", "www.zhihu.com" };
                     foreach (string u in urls)
                     {
@@ -996,7 +998,9 @@ namespace DraroLio
         private void ShowRepairMenu()
         {
             if (!AuthUi.EnsureAuthenticated(this, requireRemote: true)) return;
-            ContextMenuStrip menu = new ContextMenuStrip();
+            // Each right-click builds a new menu, so the one before it is released here.
+            if (_repairMenu != null) _repairMenu.Dispose();
+            ContextMenuStrip menu = _repairMenu = new ContextMenuStrip();
             menu.Items.Add("释放/更新 IP 地址", null, delegate { RunVerifiedRepair("释放/更新 IP", "renew"); });
             menu.Items.Add("清除 DNS 缓存", null, delegate { RunVerifiedRepair("清除 DNS 缓存", "flushdns"); });
             menu.Items.Add("清除 ARP 缓存", null, delegate { RunVerifiedRepair("清除 ARP 缓存", "arp"); });

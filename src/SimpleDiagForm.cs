@@ -410,10 +410,11 @@ namespace DraroLio
             loadingItem.SubItems.Add("正在读取本机网络和公网状态，请稍候...");
             loadingItem.ForeColor = UiTheme.DeepBlue;
             _lvProblems.Items.Add(loadingItem);
+            // The old results go first, so the fix button does not read them as a fix in progress.
+            _results.Clear();
             SetFixAvailable(false);
             _btnReport.Enabled = false;
             _btnRestart.Enabled = false;
-            _results.Clear();
             _diagStart = DateTime.Now;
 
             // Detection runs on a background thread. Results and status text reach the UI only
@@ -443,7 +444,13 @@ namespace DraroLio
                     SafeBeginInvoke(new Action(delegate
                     {
                         _lblStatus.Text = "检测出错：" + ex.Message;
+                        // A failed run ends a pending repair or recheck, and the buttons come back.
+                        _fixAfterDetection = false;
+                        _problemsBeforeFix = -1;
                         ResetRunningUi();
+                        SetFixAvailable(true);
+                        _btnReport.Enabled = true;
+                        _btnRestart.Enabled = true;
                     }));
                 }
             });
@@ -723,6 +730,9 @@ namespace DraroLio
 
             _btnQuickFix.Enabled = false;
             SetFixAvailable(false);
+            // A detection must not start while the fix runs; the recheck below starts one.
+            _running = true;
+            _btnStart.Enabled = _btnRestart.Enabled = false;
             _txtFixLog.Visible = true;
             _txtFixLog.BringToFront();
             _txtFixLog.Clear();
@@ -741,6 +751,8 @@ namespace DraroLio
                 OneClickFixService.FixOutcome outcome = OneClickFixService.ApplyFix(fixKey, adapter);
                 SafeBeginInvoke(new Action(delegate
                 {
+                    _running = false;
+                    _btnStart.Enabled = _btnRestart.Enabled = true;
                     _btnQuickFix.Enabled = true;
                     SetFixAvailable(true);
                     AppendFixLog("单项修复：" + r.Name);

@@ -296,8 +296,8 @@ namespace DraroLio.Services
         public static List<DnsServerEntry> TestAll(int samplesPerDomain, int timeoutMs, Action<DnsServerEntry> onProgress)
         {
             // This tests a copy of the list without holding the lock, because the tests can take a
-            // long time. Servers added or removed meanwhile are overwritten when the list is
-            // stored below.
+            // long time. The copy shares its entries with the stored list, so the results are
+            // already there, and servers added or removed meanwhile stay as they are now.
             List<DnsServerEntry> list = GetServers();
             foreach (var dns in list)
             {
@@ -315,7 +315,7 @@ namespace DraroLio.Services
             list.Sort(CompareDns);
             lock (_lock)
             {
-                _servers = list;
+                _servers.Sort(CompareDns);
                 Save();
             }
             return list;

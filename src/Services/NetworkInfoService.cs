@@ -188,8 +188,9 @@ namespace DraroLio.Services
             if (string.IsNullOrEmpty(s.WifiSsid))
             {
                 // 若存在任何无线网卡则提示未连接，否则提示有线连接为主
+                // A Chinese netsh says "系统上没有无线接口" when there is none, which names 无线 too.
                 bool hasWireless = text.IndexOf("WLAN", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                   text.IndexOf("无线", StringComparison.Ordinal) >= 0;
+                                   (text.IndexOf("无线", StringComparison.Ordinal) >= 0 && text.IndexOf("没有无线接口", StringComparison.Ordinal) < 0);
                 // The placeholder is wrapped in parentheses so that IsRealWifiSsid can tell it
                 // apart from a real network name.
                 s.WifiSsid = hasWireless ? "(未连接 Wi-Fi)" : "(有线连接/未发现无线网卡)";

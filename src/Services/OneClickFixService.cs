@@ -532,7 +532,7 @@ namespace DraroLio.Services
                 aliasLits.Append(")");
                 // Every alias is read in its own try block, so one missing adapter becomes an
                 // 'ERROR:' row instead of aborting the whole script. The C# side counts those rows
-                // separately.
+                // separately. The rows go to ConvertTo-Json whole, so one adapter is still a list.
                 string readScript = "$ErrorActionPreference='Stop';"
                     + "$aliases=" + aliasLits.ToString() + ";"
                     + "$results=@();"
@@ -541,7 +541,7 @@ namespace DraroLio.Services
                     + "$primary='';if($null -ne $s.ServerAddresses -and $s.ServerAddresses.Count -gt 0){$primary=[string]$s.ServerAddresses[0]};"
                     + "$results+=[pscustomobject]@{Alias=$a;Primary=$primary}}"
                     + "catch{$results+=[pscustomobject]@{Alias=$a;Primary='ERROR:'+$_.Exception.Message}}"
-                    + "};$results|ConvertTo-Json -Compress";
+                    + "};ConvertTo-Json -InputObject $results -Compress";
                 CommandResult verifyCmd = ShellRunner.PowerShell(readScript, 15000);
                 if (verifyCmd.ExitCode == 0 && !string.IsNullOrWhiteSpace(verifyCmd.Output))
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -215,12 +216,11 @@ namespace DraroLio.Services
         public static string RxPowerAssess(string rxPower)
         {
             if (string.IsNullOrEmpty(rxPower)) return "";
-            // The first numeric run is taken, so "-19.5 dBm" gives -19.5. Parsing uses the current
-            // culture, which is safe for the "." produced here only where "." is the decimal
-            // separator.
+            // The first numeric run is taken, so "-19.5 dBm" gives -19.5. Its "." is read as the
+            // decimal point whatever the current culture.
             Match m = Regex.Match(rxPower, @"-?\d{1,2}\.?\d*");
             if (!m.Success) return "";
-            double v = double.Parse(m.Value);
+            double v = double.Parse(m.Value, CultureInfo.InvariantCulture);
             // Thresholds are inclusive on the normal side: exactly -8 and exactly -27 both count
             // as normal.
             if (v > -8) return "光功率偏高(" + rxPower + ")，可能发送功率过强";
@@ -233,7 +233,7 @@ namespace DraroLio.Services
             if (string.IsNullOrEmpty(temp)) return "";
             Match m = Regex.Match(temp, @"-?\d{1,3}\.?\d*");
             if (!m.Success) return "";
-            double v = double.Parse(m.Value);
+            double v = double.Parse(m.Value, CultureInfo.InvariantCulture);
             // Only overheating is flagged; any value up to and including 65 is reported as normal.
             if (v > 65) return "光模块温度过高(" + temp + ")，请加强散热";
             return "温度正常(" + temp + ")";

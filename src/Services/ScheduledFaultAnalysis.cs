@@ -197,7 +197,7 @@ namespace DraroLio.Services
                 return clues;
             }
 
-            string[] hotKeywords = { "backup", "sync", "upload", "cloud", "百度网盘", "阿里云盘", "同步", "备份", "上传", "OneDrive", "Dropbox", "迅雷", "qBittorrent", "aria2", "网盘" };
+            string[] hotKeywords = HotTaskKeywords;
             var seen = new HashSet<string>();
             foreach (var line in text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
             {
@@ -234,6 +234,8 @@ namespace DraroLio.Services
             return clues;
         }
 
+        private static readonly string[] HotTaskKeywords = { "backup", "sync", "upload", "cloud", "百度网盘", "阿里云盘", "同步", "备份", "上传", "OneDrive", "Dropbox", "迅雷", "qBittorrent", "aria2", "网盘" };
+
         private static void CollectDhcpClues(ScheduledFaultReport report)
         {
             // 当前 ipconfig /all 里有租约起止时间
@@ -252,7 +254,7 @@ namespace DraroLio.Services
 
             // 尝试匹配“租约获得 / 租约过期”
             DateTime obtained = DateTime.MinValue, expires = DateTime.MinValue;
-            bool hasObtained = TryFindLeaseDate(text, new[] { "租约获得", "租约获取", "Lease Obtained" }, out obtained);
+            bool hasObtained = TryFindLeaseDate(text, new[] { "租约获得", "租约获取", "获得租约", "Lease Obtained" }, out obtained);
             bool hasExpires = TryFindLeaseDate(text, new[] { "租约过期", "租约到期", "Lease Expires" }, out expires);
             // A span is reported only when both dates parse and expiry comes after the start. For
             // example, 08:00 to 20:00 gives "12" hours.
@@ -383,7 +385,8 @@ namespace DraroLio.Services
                 if (string.IsNullOrWhiteSpace(t) || t.IndexOf("未发现", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.IndexOf("查询为空", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("扫描失败", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 if (t.IndexOf("备份", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("同步", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    t.IndexOf("upload", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("下载", StringComparison.OrdinalIgnoreCase) >= 0)
+                    t.IndexOf("upload", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("下载", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    HotTaskKeywords.Any(k => t.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0))
                 { taskFound = true; break; }
             }
             if (taskFound)

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace DraroLio.Services
 {
@@ -19,6 +21,10 @@ namespace DraroLio.Services
             {
                 var stdoutB = new StringBuilder();
                 var stderrB = new StringBuilder();
+                // Set when each stream ends; left undisposed, as a late end may still set them.
+                var stdoutDone = new ManualResetEvent(false);
+                var stderrDone = new ManualResetEvent(false);
+                var watch = Stopwatch.StartNew();
                 try
                 {
                     var encoding = GetOemEncoding();
@@ -30,8 +36,8 @@ namespace DraroLio.Services
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.StandardOutputEncoding = encoding;
                     p.StartInfo.StandardErrorEncoding = encoding;
-                    p.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) stdoutB.AppendLine(e.Data); };
-                    p.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) stderrB.AppendLine(e.Data); };
+                    p.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) stdoutB.AppendLine(e.Data); else stdoutDone.Set(); };
+                    p.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) stderrB.AppendLine(e.Data); else stderrDone.Set(); };
                     p.Start();
                     p.BeginOutputReadLine();
                     p.BeginErrorReadLine();
@@ -45,9 +51,11 @@ namespace DraroLio.Services
                     }
                     else
                     {
-                        // Calling the overload with no timeout waits until the redirected streams
-                        // reach end of file. Without it, the last output lines can be lost.
-                        p.WaitForExit(); // 让异步读取线程把最后一段缓冲排空
+                        // Waiting until the redirected streams reach end of file keeps the last
+                        // output lines. A child process left running holds the streams open, so
+                        // the wait ends with the timeout, with what was read by then.
+                        stdoutDone.WaitOne(Math.Max(0, timeoutMs - (int)watch.ElapsedMilliseconds)); // 让异步读取线程把最后一段缓冲排空
+                        stderrDone.WaitOne(Math.Max(0, timeoutMs - (int)watch.ElapsedMilliseconds));
                         result.ExitCode = p.ExitCode;
                     }
                 }
@@ -71,8 +79,9 @@ namespace DraroLio.Services
         public static CommandResult PowerShell(string command, int timeoutMs)
         {
             // The whole command goes inside one double-quoted argument. Inner double quotes are
-            // escaped with a backtick, which is PowerShell's escape character.
-            return Run("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"" + command.Replace("\"", "`\"") + "\"", timeoutMs);
+            // escaped as the command-line parser reads them: a backslash before each quote, with
+            // the backslashes before a quote or before the closing quote doubled.
+            return Run("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"" + Regex.Replace(Regex.Replace(command, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"", timeoutMs);
         }
 
         /// <summary>按当前区域的 OEM 代码页解码控制台输出，取不到时退回系统默认编码。</summary>

@@ -177,6 +177,7 @@ namespace DraroLio.Services
             public uint dot11CipherAlgorithm;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct WLAN_CONNECTION_ATTRIBUTES
         {
             public WLAN_INTERFACE_STATE isState;
@@ -203,7 +204,7 @@ namespace DraroLio.Services
             public uint RxRateBps;      // 下行PHY速率 bps
             public uint TxRateBps;      // 上行PHY速率 bps
             public string PhyType;      // 例如 "802.11ax"
-            public string Band;         // "2.4G" / "2.4G/5G" / "5G/6G"（按PHY推断）
+            public string Band;         // "2.4G" / "2.4G/5G" / "5G/6G" / "2.4G/5G/6G"（按PHY推断）
 
             public override string ToString()
             {
@@ -374,10 +375,12 @@ namespace DraroLio.Services
                     return "2.4G/5G";
                 case DOT11_PHY_TYPE.dot11_phy_type_ofdm:
                 case DOT11_PHY_TYPE.dot11_phy_type_vht:
+                    // The band is inferred only from the PHY type, not from the channel frequency.
+                    return "5G/6G";
                 case DOT11_PHY_TYPE.dot11_phy_type_he:
                 case DOT11_PHY_TYPE.dot11_phy_type_eht:
-                    // The band is inferred only from the PHY type, not from the channel frequency.
-                    return "5G/6G";  // HE/EHT还可能是6G，此处保守标注
+                    // 802.11ax/be run on 2.4G, 5G and 6G, so the PHY type alone cannot tell which.
+                    return "2.4G/5G/6G";  // HE/EHT 三个频段都可能，此处保守标注
                 default: return "";
             }
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using DraroLio.Services;
 using Xunit;
 
@@ -49,6 +51,33 @@ namespace DraroLio.Tests
             Assert.True(r.Success, r.Message);
             Assert.Equal("10.77.0.1", r.Picked.Ip);
             Assert.Null(r.StablePicked);
+        }
+
+        [Fact]
+        public void SmartFixOfTheOneAdapterReadsBackItsDns()
+        {
+            // what PowerShell prints for one adapter: a bare object from the pipe, a list from -InputObject
+            const string row = "{\"Alias\":\"dl-pc0\",\"Primary\":\"10.77.0.1\"}";
+            Host.WindowsState(Host.Answer("Set-DnsClientServerAddress", ""),
+                Host.Answer("\\$results\\|ConvertTo-Json", row), Host.Answer("ConvertTo-Json -InputObject \\$results", "[" + row + "]"));
+            OneClickFixService.FixOutcome outcome = OneClickFixService.ApplyFix("dnsunicom", "");
+            Assert.True(outcome.Success, outcome.Message);
+            Assert.StartsWith("DNS 已智能优化：主 DNS 10.77.0.1", outcome.Message);
+        }
+
+        [Fact]
+        public void LeavingTheDnsWindowDuringATestDoesNotEndTheProgram()
+        {
+            DnsOptimizerService.RemoveServer("10.77.0.1");
+            var form = new DnsOptimizerForm();
+            form.Show();
+            ListView list = (ListView)typeof(DnsOptimizerForm).GetField("_lvDns", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            list.Items[0].Selected = true;
+            ((Button)typeof(DnsOptimizerForm).GetField("_btnTestSel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
+            form.Close();
+            Assert.True(form.IsDisposed);
+            Assert.True(Host.PumpUntil(() => DnsOptimizerService.GetServers()[0].FailCount > 0, 60));
+            Thread.Sleep(1000);
         }
 
         [Fact]

@@ -74,8 +74,12 @@ namespace DraroLio.Tests
         {
             string events = string.Join("\n", new[] { "2026-12-08T03:10:00", "2026-12-10T11:20:00", "2026-12-12T19:30:00" }
                 .Select(t => t + "\t8003\tMicrosoft-Windows-WLAN-AutoConfig\tInformation\tWLAN AutoConfig service has successfully disconnected from a wireless network."));
-            Host.ExampleState(Host.Answer("Select-Object -First 400", events));
+            // the event script reaches PowerShell with its double-quoted string whole
+            Host.ExampleState(Host.Answer("Select-Object -First 400", events),
+                Host.Answer("-First 220 .*-replace \"`r\\|`n\",' '", "2026-12-12 19:30:00|Microsoft-Windows-WLAN-AutoConfig|8003|Information|WLAN AutoConfig service has successfully disconnected from a wireless network."));
             Host.Engine(_results).RunScheduledFault();
+
+            Assert.StartsWith("读取 1 条相关事件", Host.Row(_results, "定时掉线专项", "近 7 天网络/电源事件").Summary);
 
             DiagnosticResult deep = Host.Row(_results, "定时掉线专项", "深度分析(ScheduledFaultAnalysis)");
             Assert.Contains("未发现明显高发时段", deep.Detail);
@@ -88,10 +92,20 @@ namespace DraroLio.Tests
         {
             string events = string.Join("\n", new[] { "2026-12-08T21:05:00", "2026-12-09T21:10:00", "2026-12-10T21:15:00", "2026-12-11T08:00:00" }
                 .Select(t => t + "\t8003\tMicrosoft-Windows-WLAN-AutoConfig\tInformation\tdisconnected from a wireless network."));
-            Host.WindowsState(Host.Answer("Select-Object -First 400", events));
-            ScheduledFaultAnalysis.ScheduledFaultReport report = ScheduledFaultAnalysis.Analyze(7);
+            // a backup task named in English, and a Chinese Windows's ipconfig in its code page
+            string state = Host.WindowsState(Host.Answer("Select-Object -First 400", events),
+                Host.Answer("^schtasks /query", "\"\\NightlyBackup\",\"2026/12/15 2:00:00\",\"Ready\""));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(state, "002-answer"), Host.Answer("^ipconfig /all$",
+                "   获得租约的时间  . . . . . . . . . : 2026年12月14日 8:00:00\n   租约过期的时间  . . . . . . . . . : 2026年12月14日 8:30:00"), System.Text.Encoding.GetEncoding(936));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("zh-CN");
+            ScheduledFaultAnalysis.ScheduledFaultReport report;
+            try { report = ScheduledFaultAnalysis.Analyze(7); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.StartsWith("21:00 时段断开 3 次", report.HourHotspots[0]);
             Assert.Contains(report.RankedCauses, c => c.StartsWith("高。在固定时段高发掉线"));
+            Assert.Contains(report.RankedCauses, c => c.StartsWith("中。存在定时备份/同步/上传/下载类任务"));
+            Assert.StartsWith("DHCP 租期约 0.5 小时", report.DhcpRenewalNote);
         }
 
         [Fact]

@@ -35,5 +35,15 @@ namespace DraroLio.Tests
             // a wired host with no Wi-Fi answer gets the placeholder, not an SSID
             Assert.False(NetworkInfoService.IsRealWifiSsid(NetworkInfoService.Collect(true).WifiSsid));
         }
+
+        [Fact]
+        public void ACommandThatLeavesAChildRunningKeepsToItsTimeout()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            CommandResult r = ShellRunner.Run("sh", "-c \"sleep 30 & echo started\"", 3000);
+            Assert.True(watch.ElapsedMilliseconds < 10000, "waited " + watch.ElapsedMilliseconds + " ms");
+            Assert.Equal(0, r.ExitCode);
+            Assert.Equal("started", r.Output.Trim());
+        }
     }
 }
