@@ -497,9 +497,7 @@ namespace DraroLio
 
         private void OnAutoSwitched(string newDnsIp, string reason)
         {
-            // This runs on the monitor's thread too, with the same guard as OnMonitorSample and a
-            // post that is dropped if the handle goes in between.
-            if (IsDisposed || !IsHandleCreated) return;
+            // This runs on the monitor's thread too; SafeInvoke drops it once the window is gone.
             SafeInvoke(new Action(delegate { _txtMonitor.AppendText("[自动切换] " + reason + " -> " + newDnsIp + "\r\n"); RefreshCurrentDns(); }));
         }
 

@@ -197,7 +197,6 @@ namespace DraroLio.Services
                 return clues;
             }
 
-            string[] hotKeywords = HotTaskKeywords;
             var seen = new HashSet<string>();
             foreach (var line in text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
             {
@@ -209,7 +208,7 @@ namespace DraroLio.Services
                 string name = lower.TrimStart('"');
                 // 跳过微软/厂商自带内置任务
                 if (name.StartsWith("\\microsoft\\windows\\", StringComparison.Ordinal) || name.StartsWith("\\microsoftedgeupdate", StringComparison.Ordinal) || name.StartsWith("\\nvidia", StringComparison.Ordinal) || lower.Contains("已禁用") || lower.Contains("disabled")) continue;
-                foreach (var kw in hotKeywords)
+                foreach (var kw in HotTaskKeywords)
                 {
                     if (lower.Contains(kw.ToLowerInvariant()))
                     {
