@@ -155,7 +155,7 @@ namespace DraroLio {
     }
 
     public sealed class IntroTourForm : Form {
-        static readonly Color BrandRed=UiTheme.PrimaryBlue;
+        static readonly Color BrandBlue=UiTheme.PrimaryBlue;
         readonly System.Collections.Generic.List<Step> _steps=new System.Collections.Generic.List<Step>();
         int _index;
         readonly Label _lblStep=new Label();
@@ -210,7 +210,7 @@ namespace DraroLio {
             _lblStep.Dock=DockStyle.Fill; _lblStep.ForeColor=UiTheme.MutedText; _lblStep.TextAlign=ContentAlignment.MiddleLeft;
             root.Controls.Add(_lblStep,0,0);
 
-            _lblTitle.Dock=DockStyle.Fill; _lblTitle.ForeColor=BrandRed; _lblTitle.Font=new Font("Microsoft YaHei UI",17F,FontStyle.Bold);
+            _lblTitle.Dock=DockStyle.Fill; _lblTitle.ForeColor=BrandBlue; _lblTitle.Font=new Font("Microsoft YaHei UI",17F,FontStyle.Bold);
             _lblTitle.TextAlign=ContentAlignment.MiddleLeft; _lblTitle.AutoEllipsis=false;
             root.Controls.Add(_lblTitle,0,1);
 
@@ -222,7 +222,7 @@ namespace DraroLio {
             // right edge with Previous and Skip to its left.
             var nav=new FlowLayoutPanel(){Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft};
             root.Controls.Add(nav,0,3);
-            _btnNext=MakeBtn("下一步",BrandRed);
+            _btnNext=MakeBtn("下一步",BrandBlue);
             _btnPrev=MakeBtn("上一步",UiTheme.Neutral);
             _btnSkip=MakeBtn("跳过",UiTheme.Neutral);
             nav.Controls.AddRange(new Control[]{_btnNext,_btnPrev,_btnSkip});

@@ -29,7 +29,7 @@ namespace DraroLio
         private CheckBox _chkAutoSwitch;
         private NumericUpDown _numInterval;
         private Label _lblAdvice;
-        private static readonly Color BrandRed = UiTheme.PrimaryBlue;
+        private static readonly Color BrandBlue = UiTheme.PrimaryBlue;
 
         public DnsOptimizerForm()
         {
@@ -72,7 +72,7 @@ namespace DraroLio
             _lblCurrentDns = new Label();
             _lblCurrentDns.Dock = DockStyle.Fill;
             _lblCurrentDns.Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold);
-            _lblCurrentDns.ForeColor = BrandRed;
+            _lblCurrentDns.ForeColor = BrandBlue;
             _lblCurrentDns.TextAlign = ContentAlignment.MiddleLeft;
             root.Controls.Add(_lblCurrentDns, 0, 0);
 
@@ -88,7 +88,7 @@ namespace DraroLio
             _btnOneClick.Margin = new Padding(0, 6, 12, 6);
             _btnOneClick.FlatStyle = FlatStyle.Flat;
             _btnOneClick.FlatAppearance.BorderSize = 0;
-            _btnOneClick.BackColor = BrandRed;
+            _btnOneClick.BackColor = BrandBlue;
             _btnOneClick.ForeColor = Color.White;
             _btnOneClick.Font = new Font("Microsoft YaHei UI", 15F, FontStyle.Bold);
 
@@ -111,8 +111,8 @@ namespace DraroLio
             _btnAdd = MakeBtn("添加 DNS", UiTheme.DeepBlue);
             _btnRemove = MakeBtn("删除选中", Color.FromArgb(160, 90, 0));
             _btnTestSel = MakeBtn("测试选中", UiTheme.Neutral);
-            _btnTestAll = MakeBtn("测试全部", BrandRed);
-            _btnSmartSwitch = MakeBtn("测速并切换", BrandRed);
+            _btnTestAll = MakeBtn("测试全部", BrandBlue);
+            _btnSmartSwitch = MakeBtn("测速并切换", BrandBlue);
             toolbar1.Controls.AddRange(new Control[] { _btnAdd, _btnRemove, _btnTestSel, _btnTestAll, _btnSmartSwitch });
 
             FlowLayoutPanel toolbar2 = new FlowLayoutPanel();
@@ -270,7 +270,7 @@ namespace DraroLio
                     // Colour priority: the active server is bold brand colour, otherwise green
                     // under 30 ms. Red marks a server that has been tested (LastTestTime set) and
                     // returned a negative RTT, which is different from one never tested.
-                    if (current.Contains(s.Ip)) { it.ForeColor = BrandRed; it.Font = new Font(_lvDns.Font, FontStyle.Bold); }
+                    if (current.Contains(s.Ip)) { it.ForeColor = BrandBlue; it.Font = new Font(_lvDns.Font, FontStyle.Bold); }
                     else if (s.AvgRttMs > 0 && s.AvgRttMs < 30) it.ForeColor = Color.FromArgb(20, 130, 55);
                     else if (s.AvgRttMs < 0 && s.LastTestTime != DateTime.MinValue) it.ForeColor = Color.FromArgb(190, 35, 35);
                     _lvDns.Items.Add(it);

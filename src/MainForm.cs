@@ -365,7 +365,7 @@ namespace DraroLio
             simpleLabel.Height = 34;
             simpleLabel.Font = new Font("Microsoft YaHei UI", 11f, FontStyle.Bold);
             simpleLabel.ForeColor = Color.White;
-            simpleLabel.BackColor = BrandRed;
+            simpleLabel.BackColor = BrandBlue;
             simpleLabel.TextAlign = ContentAlignment.MiddleLeft;
             simpleHeader.Controls.Add(simpleLabel);
 
@@ -375,7 +375,7 @@ namespace DraroLio
             _btnQuickFix.Height = 48;
             _btnQuickFix.FlatStyle = FlatStyle.Flat;
             _btnQuickFix.FlatAppearance.BorderSize = 0;
-            _btnQuickFix.BackColor = BrandRed;
+            _btnQuickFix.BackColor = BrandBlue;
             _btnQuickFix.ForeColor = Color.White;
             _btnQuickFix.Font = new Font("Microsoft YaHei UI", 12f, FontStyle.Bold);
             _btnQuickFix.Visible = false;
@@ -414,7 +414,7 @@ namespace DraroLio
             b.Margin = new Padding(0, 3, 0, 3);
             b.FlatStyle = FlatStyle.Flat;
             b.FlatAppearance.BorderSize = 0;
-            b.BackColor = BrandRed;
+            b.BackColor = BrandBlue;
             b.ForeColor = Color.White;
             b.Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold);
             b.TextAlign = ContentAlignment.MiddleCenter;
@@ -451,7 +451,7 @@ namespace DraroLio
             b.Margin = new Padding(0, 2, 0, 2);
             b.FlatStyle = FlatStyle.Flat;
             b.FlatAppearance.BorderSize = 1;
-            b.FlatAppearance.BorderColor = BrandRed;
+            b.FlatAppearance.BorderColor = BrandBlue;
             b.BackColor = Color.White;
             b.ForeColor = UiTheme.DeepBlue;
             b.Font = new Font("Microsoft YaHei UI", 9F);
@@ -541,7 +541,7 @@ namespace DraroLio
                 btnOk.Size = new Size(120, 32);
                 btnOk.FlatStyle = FlatStyle.Flat;
                 btnOk.FlatAppearance.BorderSize = 0;
-                btnOk.BackColor = BrandRed;
+                btnOk.BackColor = BrandBlue;
                 btnOk.ForeColor = Color.White;
                 btnOk.Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold);
 
@@ -784,7 +784,7 @@ namespace DraroLio
             // Refresh simple text with highlighting
             _txtSimple.Clear();
             _txtSimple.SelectionFont = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold);
-            _txtSimple.SelectionColor = BrandRed;
+            _txtSimple.SelectionColor = BrandBlue;
             _txtSimple.AppendText("  " + r.Name + "\r\n");
 
             _txtSimple.SelectionFont = new Font("Microsoft YaHei UI", 10f);
@@ -1114,10 +1114,9 @@ namespace DraroLio
         /// </summary>
         private string StatusText(CheckStatus s) { return s == CheckStatus.Ok ? "正常" : s == CheckStatus.Warning ? "警告" : s == CheckStatus.Error ? "异常" : "信息"; }
         /// <summary>
-        /// Despite its name, this holds UiTheme.PrimaryBlue and is the accent colour used for
-        /// headers and buttons.
+        /// The accent colour used for headers and buttons.
         /// </summary>
-        private static readonly Color BrandRed = UiTheme.PrimaryBlue;
+        private static readonly Color BrandBlue = UiTheme.PrimaryBlue;
 
         private Color StatusColor(CheckStatus s)
         {

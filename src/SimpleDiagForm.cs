@@ -12,7 +12,7 @@ namespace DraroLio
     /// </summary>
     public sealed class SimpleDiagForm : Form
     {
-        private static readonly Color BrandRed = UiTheme.PrimaryBlue;
+        private static readonly Color BrandBlue = UiTheme.PrimaryBlue;
         private static readonly Color OkGreen = UiTheme.Success;
         private static readonly Color WarnYellow = UiTheme.Warning;
         private static readonly Color ErrRed = UiTheme.Danger;
@@ -182,7 +182,7 @@ namespace DraroLio
             _btnStart.Text = "①  一键检测";
             _btnStart.Dock = DockStyle.Fill;
             _btnStart.Font = new Font("Microsoft YaHei UI", 20, FontStyle.Bold);
-            _btnStart.BackColor = BrandRed;
+            _btnStart.BackColor = BrandBlue;
             _btnStart.ForeColor = Color.White;
             _btnStart.FlatStyle = FlatStyle.Flat;
             _btnStart.FlatAppearance.BorderSize = 0;
@@ -278,7 +278,7 @@ namespace DraroLio
             _lblDetailTitle.Height = 34;
             _lblDetailTitle.Font = new Font("Microsoft YaHei UI", 10, FontStyle.Bold);
             _lblDetailTitle.ForeColor = Color.White;
-            _lblDetailTitle.BackColor = BrandRed;
+            _lblDetailTitle.BackColor = BrandBlue;
             _lblDetailTitle.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             detailContainer.Controls.Add(_lblDetailTitle);
 
@@ -288,7 +288,7 @@ namespace DraroLio
             _btnQuickFix.Height = 42;
             _btnQuickFix.FlatStyle = FlatStyle.Flat;
             _btnQuickFix.FlatAppearance.BorderSize = 0;
-            _btnQuickFix.BackColor = BrandRed;
+            _btnQuickFix.BackColor = BrandBlue;
             _btnQuickFix.ForeColor = Color.White;
             _btnQuickFix.Font = new Font("Microsoft YaHei UI", 11, FontStyle.Bold);
             _btnQuickFix.Visible = false;
@@ -577,7 +577,7 @@ namespace DraroLio
             _progress.Visible = false;
             _btnStart.Enabled = true;
             _btnStart.Text = "①  一键检测";
-            _btnStart.BackColor = BrandRed;
+            _btnStart.BackColor = BrandBlue;
             _running = false;
         }
 
@@ -634,7 +634,7 @@ namespace DraroLio
             _txtDetail.Clear();
 
             _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 12, FontStyle.Bold);
-            _txtDetail.SelectionColor = BrandRed;
+            _txtDetail.SelectionColor = BrandBlue;
             _txtDetail.AppendText("  " + ((r.Simple != null && !string.IsNullOrEmpty(r.Simple.ShortTitle)) ? r.Simple.ShortTitle : r.Name) + "\r\n");
 
             _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 10);
@@ -666,7 +666,7 @@ namespace DraroLio
 
                 string fixKey = FixKeyResolver.GetFixKeyForResult(r);
                 _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
-                _txtDetail.SelectionColor = BrandRed;
+                _txtDetail.SelectionColor = BrandBlue;
                 _txtDetail.AppendText("\r\n  建议下一步\r\n");
                 _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 10.5f);
                 _txtDetail.SelectionColor = Color.FromArgb(80, 80, 80);
