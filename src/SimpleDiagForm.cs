@@ -641,6 +641,7 @@ namespace DraroLio
             _txtDetail.SelectionColor = r.Status == CheckStatus.Ok ? OkGreen : (r.Status == CheckStatus.Warning ? WarnYellow : ErrRed);
             _txtDetail.AppendText("  状态：" + (r.Status == CheckStatus.Error ? "错误" : "警告") + (r.Priority == ResultPriority.High ? " 高优先级" : "") + "\r\n\r\n");
 
+            string fixKey = FixKeyResolver.GetFixKeyForResult(r);
             if (r.Simple != null)
             {
                 _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
@@ -664,7 +665,6 @@ namespace DraroLio
                 _txtDetail.SelectionColor = Color.FromArgb(80, 80, 80);
                 _txtDetail.AppendText("  " + r.Simple.Solution + "\r\n");
 
-                string fixKey = FixKeyResolver.GetFixKeyForResult(r);
                 _txtDetail.SelectionFont = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
                 _txtDetail.SelectionColor = BrandBlue;
                 _txtDetail.AppendText("\r\n  建议下一步\r\n");
@@ -683,11 +683,10 @@ namespace DraroLio
                 _txtDetail.AppendText("  此项暂无自动修复动作，请查看诊断报告中的详细信息。\r\n");
             }
 
-            string fixKey2 = FixKeyResolver.GetFixKeyForResult(r);
-            if (!string.IsNullOrEmpty(fixKey2) && r.Status != CheckStatus.Ok)
+            if (!string.IsNullOrEmpty(fixKey) && r.Status != CheckStatus.Ok)
             {
                 _btnQuickFix.Visible = true;
-                _btnQuickFix.Tag = fixKey2;
+                _btnQuickFix.Tag = fixKey;
                 _btnQuickFix.Text = "修复此问题";
             }
             else
@@ -767,8 +766,8 @@ namespace DraroLio
                         outcome.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                     // 修复后自动重新检测，直接给用户"当前问题数"结果
                     int beforeCount = 0;
-                    foreach (var x2 in _results)
-                        if (x2 != null && (x2.Status == CheckStatus.Warning || x2.Status == CheckStatus.Error)) beforeCount++;
+                    foreach (var x in _results)
+                        if (x != null && (x.Status == CheckStatus.Warning || x.Status == CheckStatus.Error)) beforeCount++;
                     _problemsBeforeFix = beforeCount;
                     _recheckAfterFix = true;
                     StartDiag();

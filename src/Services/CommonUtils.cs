@@ -35,13 +35,13 @@ namespace DraroLio.Services
             foreach (string line in lines)
             {
                 string[] parts = line.Split('|');
-                foreach (string p0 in parts)
+                foreach (string part in parts)
                 {
-                    int eq = p0.IndexOf('=');
+                    int eq = part.IndexOf('=');
                     // Skips parts with no "=" or with an empty key, such as "=Enabled".
                     if (eq <= 0) continue;
-                    string key = p0.Substring(0, eq).Trim();
-                    string val = p0.Substring(eq + 1).Trim();
+                    string key = part.Substring(0, eq).Trim();
+                    string val = part.Substring(eq + 1).Trim();
                     if (key != "AllowTurnOff" && key != "DeviceSleep" && key != "SelectiveSuspend") continue;
                     if (val.Equals("Enabled", StringComparison.OrdinalIgnoreCase) || val.Equals("True", StringComparison.OrdinalIgnoreCase) || val == "1" || val == "启用" || val == "已启用") return true;
                 }

@@ -440,7 +440,7 @@ namespace DraroLio.Services
 
             // 各信道/信道组统计(用于推荐)
             // 2.4G 按 1/6/11 三个不重叠组汇总；5G 按单信道号汇总
-            var group2424 = new Dictionary<int, int>();
+            var channelGroupCounts = new Dictionary<int, int>();
             for (int i = 0; i < apChannels.Count; i++)
             {
                 int ch = apChannels[i];
@@ -448,8 +448,8 @@ namespace DraroLio.Services
                 // counted one by one. So in this dictionary key 6 means "group 6" and key 36 means
                 // "channel 36".
                 int g = (ch >= 1 && ch <= 14) ? Group24(ch) : ch;
-                if (!group2424.ContainsKey(g)) group2424[g] = 0;
-                group2424[g]++;
+                if (!channelGroupCounts.ContainsKey(g)) channelGroupCounts[g] = 0;
+                channelGroupCounts[g]++;
             }
 
             var sb = new StringBuilder();
@@ -459,7 +459,7 @@ namespace DraroLio.Services
             {
                 sb.AppendLine("与本机信道重叠的邻居：" + sameChannel + " 个，其中强信号（≥60%）：" + strongSameChannel + " 个");
             }
-            sb.Append("各信道组占用：" + string.Join("，", group2424.OrderBy(kv => kv.Key).Select(kv => kv.Key + "号组 " + kv.Value + " 个").ToArray()));
+            sb.Append("各信道组占用：" + string.Join("，", channelGroupCounts.OrderBy(kv => kv.Key).Select(kv => kv.Key + "号组 " + kv.Value + " 个").ToArray()));
             sb.AppendLine();
             sb.AppendLine("原始扫描：");
             sb.AppendLine(text);
@@ -478,7 +478,7 @@ namespace DraroLio.Services
                 int bestCh = 0; int bestCount = int.MaxValue;
                 foreach (int candidate in new[] { 1, 6, 11 })
                 {
-                    int c = group2424.ContainsKey(candidate) ? group2424[candidate] : 0;
+                    int c = channelGroupCounts.ContainsKey(candidate) ? channelGroupCounts[candidate] : 0;
                     // The strict comparison means a tie keeps the earlier candidate. With equal
                     // counts, 1 wins over 6, and 36 wins over 44.
                     if (c < bestCount) { bestCount = c; bestCh = candidate; }
@@ -486,7 +486,7 @@ namespace DraroLio.Services
                 // A change is suggested only when the best group is strictly less crowded than the
                 // current one. If the own group is already least used, or tied, no suggestion is
                 // given.
-                if (bestCh > 0 && bestCh != Group24(myChannel) && bestCount < (group2424.ContainsKey(Group24(myChannel)) ? group2424[Group24(myChannel)] : 0))
+                if (bestCh > 0 && bestCh != Group24(myChannel) && bestCount < (channelGroupCounts.ContainsKey(Group24(myChannel)) ? channelGroupCounts[Group24(myChannel)] : 0))
                     suggest = "建议把路由器 2.4G 信道改到 " + bestCh + "（该信道组当前仅 " + bestCount + " 个 AP，你所在信道组更拥挤）";
             }
             else
@@ -495,10 +495,10 @@ namespace DraroLio.Services
                 int bestCh = 0; int bestCount = int.MaxValue;
                 foreach (int candidate in candidates)
                 {
-                    int c = group2424.ContainsKey(candidate) ? group2424[candidate] : 0;
+                    int c = channelGroupCounts.ContainsKey(candidate) ? channelGroupCounts[candidate] : 0;
                     if (c < bestCount) { bestCount = c; bestCh = candidate; }
                 }
-                if (bestCh > 0 && bestCh != myChannel && bestCount < (group2424.ContainsKey(myChannel) ? group2424[myChannel] : 0))
+                if (bestCh > 0 && bestCh != myChannel && bestCount < (channelGroupCounts.ContainsKey(myChannel) ? channelGroupCounts[myChannel] : 0))
                     suggest = "建议把路由器 5G 信道改到 " + bestCh + "（该信道当前仅 " + bestCount + " 个 AP）";
             }
 
@@ -1471,25 +1471,25 @@ namespace DraroLio.Services
                 {
                     // The probe reads for at most about 2 s. It only checks that the URL really
                     // streams data; its bytes are never counted in the result.
-                    var sw0 = System.Diagnostics.Stopwatch.StartNew();
+                    var probeWatch = System.Diagnostics.Stopwatch.StartNew();
                     long test = 0;
                     try
                     {
-                        var req0 = (System.Net.HttpWebRequest)WebRequest.Create(url);
-                        req0.Method = "GET"; req0.Timeout = 5000; req0.ReadWriteTimeout = 5000; req0.UserAgent = "Mozilla/5.0 DraroLio/1.0";
-                        using (var resp0 = (System.Net.HttpWebResponse)req0.GetResponse())
-                        using (var st0 = resp0.GetResponseStream())
+                        var probeRequest = (System.Net.HttpWebRequest)WebRequest.Create(url);
+                        probeRequest.Method = "GET"; probeRequest.Timeout = 5000; probeRequest.ReadWriteTimeout = 5000; probeRequest.UserAgent = "Mozilla/5.0 DraroLio/1.0";
+                        using (var probeResponse = (System.Net.HttpWebResponse)probeRequest.GetResponse())
+                        using (var probeStream = probeResponse.GetResponseStream())
                         {
                             var b = new byte[1024 * 1024]; int n;
                             // 最多 2 秒试探读取
-                            while ((n = st0.Read(b, 0, b.Length)) > 0 && sw0.Elapsed.TotalMilliseconds < 2000) { test += n; }
+                            while ((n = probeStream.Read(b, 0, b.Length)) > 0 && probeWatch.Elapsed.TotalMilliseconds < 2000) { test += n; }
                         }
                     }
                     catch
                     {
                         return -1; // 连测试文件都下载不了
                     }
-                    sw0.Stop();
+                    probeWatch.Stop();
                     // A response with less than 1 KB of body counts as unusable, so an error page
                     // or an empty file is not measured as speed.
                     if (test < 1024) return -1; // 几乎没数据

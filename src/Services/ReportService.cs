@@ -197,10 +197,10 @@ namespace DraroLio.Services
                 int bH = b.Priority == ResultPriority.High ? 0 : 1;
                 if (aH != bH) return aH.CompareTo(bH);
                 // 同优先下：异常 → 警告 → 信息 → 正常
-                int as_ = Severity(a.Status);
-                int bs_ = Severity(b.Status);
+                int aSeverity = Severity(a.Status);
+                int bSeverity = Severity(b.Status);
                 // The order is reversed so that higher severity sorts first.
-                if (as_ != bs_) return bs_.CompareTo(as_);
+                if (aSeverity != bSeverity) return bSeverity.CompareTo(aSeverity);
                 // 同优先同状态下按时间顺序
                 return a.Time.CompareTo(b.Time);
             });
