@@ -144,7 +144,7 @@ namespace DraroLio {
         /// thread. When called off the UI thread it re-posts itself through SafeInvoke, so each
         /// line is appended asynchronously and only on the UI thread.
         /// </summary>
-        void AppendLog(string text){ if(InvokeRequired){ SafeInvoke((Action)delegate{AppendLog(text);});return;} _log.AppendText(DateTime.Now.ToString("HH:mm:ss")+"  "+text+"\r\n"); }
+        void AppendLog(string text){ if(InvokeRequired){ SafeInvoke(delegate{AppendLog(text);});return;} _log.AppendText(DateTime.Now.ToString("HH:mm:ss")+"  "+text+"\r\n"); }
         /// <summary>
         /// BeginInvoke only queues the action, so this never blocks the worker thread. Once the
         /// form is disposed or has no handle, the update is dropped. Exceptions from a handle being

@@ -46,7 +46,7 @@ namespace DraroLio
             // covers queries made before BuildUi has created the checkbox.
             _engine = new DiagnosticEngine(
                 AddResult,
-                delegate(string m) { Log(m); DraroLio.Services.Logger.Info("Diag", m); },
+                delegate(string m) { Log(m); Logger.Info("Diag", m); },
                 delegate() { return _chkVerbose != null && _chkVerbose.Checked; });
 
             // The UI must exist before the first snapshot refresh, because UpdateStatus writes to
@@ -314,8 +314,7 @@ namespace DraroLio
             };
             _btnSimpleMode.Click += delegate {
                 if (!AuthUi.EnsureAuthenticated(this)) return;
-                SimpleDiagForm simpleForm = new SimpleDiagForm();
-                ShowEmbeddedForm(simpleForm, "简单模式");
+                ShowEmbeddedForm(new SimpleDiagForm(), "简单模式");
             };
         }
 
@@ -677,7 +676,7 @@ namespace DraroLio
                             // filtered list. Without a snapshot yet, a fresh one is collected here
                             // without the public IP.
                             try { ResultConfidence.Filter(_results, _snapshot ?? NetworkInfoService.Collect(false)); }
-                            catch (Exception fex) { DraroLio.Services.Logger.Error("Filter", "ResultConfidence.Filter failed", fex); }
+                            catch (Exception fex) { Logger.Error("Filter", "ResultConfidence.Filter failed", fex); }
                             SetBusy(false);
                             UpdateCount();
                             RefreshSnapshot(false);
@@ -777,9 +776,8 @@ namespace DraroLio
             DiagnosticResult r = _list.SelectedItems[0].Tag as DiagnosticResult;
             if (r == null) return;
 
-            string text = "[" + r.Time.ToString("HH:mm:ss") + "] " + StatusText(r.Status) + (r.Priority == ResultPriority.High ? " [高优先]" : "") + " " + r.Module + " - " + r.Name +
+            _detail.Text = "[" + r.Time.ToString("HH:mm:ss") + "] " + StatusText(r.Status) + (r.Priority == ResultPriority.High ? " [高优先]" : "") + " " + r.Module + " - " + r.Name +
                 "\r\n结论：" + r.Summary + "\r\n\r\n" + r.Detail;
-            _detail.Text = text;
 
             // Refresh simple text with highlighting
             _txtSimple.Clear();
@@ -793,8 +791,8 @@ namespace DraroLio
             _txtSimple.SelectionColor = r.Status == CheckStatus.Ok
                 ? Color.FromArgb(20, 130, 55)
                 : r.Status == CheckStatus.Warning
-                    ? Color.FromArgb(216, 155, 0)
-                    : Color.FromArgb(199, 44, 44);
+                    ? UiTheme.Warning
+                    : UiTheme.Danger;
             _txtSimple.AppendText("  状态：" + StatusText(r.Status) + (r.Priority == ResultPriority.High ? " 高优先级" : "") + "\r\n\r\n");
 
             // Results without a plain-language explanation show their summary and a note that the
@@ -1045,7 +1043,7 @@ namespace DraroLio
                 MessageBox.Show(this, "还没有诊断结果，请先运行诊断。", "导出报告", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            DraroLio.Services.ReportService.ReportOptions opts = new DraroLio.Services.ReportService.ReportOptions();
+            ReportService.ReportOptions opts = new ReportService.ReportOptions();
             using (ExportDialog dlg = new ExportDialog())
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
@@ -1088,7 +1086,7 @@ namespace DraroLio
         {
             try
             {
-                DraroLio.Services.ReportService.ReportOptions opts = new DraroLio.Services.ReportService.ReportOptions();
+                ReportService.ReportOptions opts = new ReportService.ReportOptions();
                 opts.Detailed = true; opts.MaskSensitive = true;
                 return ReportService.SaveAutoHtml(_results, opts, title);
             }

@@ -1155,7 +1155,7 @@ namespace DraroLio
             // exceptions raised while the form is closing are swallowed, so late worker callbacks
             // do nothing.
             if (this.IsDisposed || !this.IsHandleCreated) return;
-            try { this.BeginInvoke((Delegate)action); } catch { }
+            try { this.BeginInvoke(action); } catch { }
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

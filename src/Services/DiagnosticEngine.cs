@@ -176,7 +176,7 @@ namespace DraroLio.Services
                 // The deep analysis is wrapped in its own try/catch so a failure there still lets
                 // the final verdict below be emitted.
                 var rep = ScheduledFaultAnalysis.Analyze(7);
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine("时间热点(小时)：" + (rep.HourHotspots.Count == 0 ? "无" : string.Join(", ", rep.HourHotspots.ToArray())));
                 sb.AppendLine("时间热点(星期)：" + (rep.WeekdayHotspots.Count == 0 ? "无" : string.Join(", ", rep.WeekdayHotspots.ToArray())));
                 sb.AppendLine("任务计划线索：" + (rep.TaskClues.Count == 0 ? "无" : string.Join("; ", rep.TaskClues.ToArray())));
@@ -594,7 +594,7 @@ namespace DraroLio.Services
             if (_log != null) _log("卡顿分段定位：开始连续 Ping（约 " + ((hasGw ? 30 : 0) + 15) + " 秒，请稍候）...");
             var gw = hasGw ? PingMany(s.Gateway, 30, 1000, 1000) : null;
             var net = PingMany("223.5.5.5", 15, 1000, 1000);
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             if (gw != null) sb.AppendLine("【户内段：本机 → 网关 " + s.Gateway + "】").AppendLine(FormatPing(gw)).AppendLine(gw.Raw).AppendLine();
             sb.AppendLine("【户外段：本机 → 223.5.5.5（阿里 DNS）】").AppendLine(FormatPing(net)).AppendLine(net.Raw);
             // A hop to the gateway is judged by its peak (over 100 ms), while the internet hop is
@@ -643,7 +643,7 @@ namespace DraroLio.Services
                 details.Add(names[i] + "（" + platforms[i] + "）：解析 " + (resolveMs < 0 ? "失败" : resolveMs + "ms") + "，连接 " + (connMs < 0 ? "失败/超时" : connMs + "ms") + (string.IsNullOrEmpty(ip) ? "" : "，CDN=" + ip));
             }
             if (_log != null) _log("直播专项：" + (4 - bad) + "/4 平台可达" + (fastestHost != null ? "，正在对 " + fastestName + " CDN 做抖动测试（约 8 秒）..." : ""));
-            var dsb = new System.Text.StringBuilder();
+            var dsb = new StringBuilder();
             dsb.AppendLine("判定口径：解析成功且 TCP 443 连接 ≤800ms 为正常；≥3 个平台异常视为本线路问题。");
             dsb.Append(string.Join("\r\n", details.ToArray()));
             CheckStatus pStat = CheckStatus.Ok; ResultPriority pPrio = ResultPriority.Normal; SimpleConclusion pConc = null;
@@ -662,7 +662,7 @@ namespace DraroLio.Services
             // A CDN warning comes from any loss or jitter over 15 ms, which is stricter than the
             // general ping checks.
             bool cdnBad = cdn.LossPercent > 0 || cdn.JitterMs > 15;
-            var jsb = new System.Text.StringBuilder();
+            var jsb = new StringBuilder();
             jsb.AppendLine("对 " + fastestName + " CDN（" + fastestHost + "）连续 Ping 15 次：");
             jsb.AppendLine(FormatPing(cdn));
             jsb.AppendLine(cdn.Raw);
@@ -681,7 +681,7 @@ namespace DraroLio.Services
             // tighter than the internet limit (over 8 ms).
             bool gwBad = gw != null && (!gw.Success || gw.LossPercent > 0 || gw.JitterMs > 5);
             bool netBad = !net.Success || net.LossPercent > 0 || net.JitterMs > 8;
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("判定口径（游戏级，比日常上网严格）：网关抖动 >5ms 或丢包即户内异常；公网基准抖动 >8ms 或丢包即线路异常。");
             if (gw != null) sb.AppendLine("网关 " + gwIp + "：平均 " + gw.AvgMs.ToString("0.0") + "ms，抖动 " + gw.JitterMs.ToString("0.0") + "ms，丢包 " + gw.LossPercent.ToString("0") + "%");
             else sb.AppendLine("网关：未获取到，跳过");
@@ -719,7 +719,7 @@ namespace DraroLio.Services
                 // IPv4 is preferred. If none is present, the first address of any family is used.
                 // An empty list gives "" and an exception gives null; both make the callers skip
                 // the connect.
-                foreach (var a in entry.AddressList) if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) return a.ToString();
+                foreach (var a in entry.AddressList) if (a.AddressFamily == AddressFamily.InterNetwork) return a.ToString();
                 return entry.AddressList.Length > 0 ? entry.AddressList[0].ToString() : "";
             }
             catch { return null; }
@@ -729,7 +729,7 @@ namespace DraroLio.Services
         {
             try
             {
-                using (var tcp = new System.Net.Sockets.TcpClient())
+                using (var tcp = new TcpClient())
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     var ar = tcp.BeginConnect(host, port, null, null);
@@ -956,7 +956,7 @@ namespace DraroLio.Services
             var retransCmd = ShellRunner.PowerShell("(Get-Counter -Counter '\\TCPv4\\Segments Retransmitted/sec' -ErrorAction SilentlyContinue).CounterSamples.CookedValue", 8000);
 
             // 间隔 2 秒后采样发送速率并再次采样重传速率
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
             var sentCmd = ShellRunner.PowerShell("(Get-Counter -Counter '\\TCPv4\\Segments Sent/sec' -ErrorAction SilentlyContinue).CounterSamples.CookedValue", 8000);
             var retransCmd2 = ShellRunner.PowerShell("(Get-Counter -Counter '\\TCPv4\\Segments Retransmitted/sec' -ErrorAction SilentlyContinue).CounterSamples.CookedValue", 8000);
 
@@ -1035,7 +1035,7 @@ namespace DraroLio.Services
         /// </summary>
         public void BandwidthCheck(NetworkSnapshot s)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("===== 带宽达标检测 =====");
             sb.AppendLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.AppendLine();
@@ -1076,13 +1076,13 @@ namespace DraroLio.Services
             string maxSpeedAdapter = "";
             try
             {
-                var nis = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
+                var nis = NetworkInterface.GetAllNetworkInterfaces();
                 foreach (var ni in nis)
                 {
                     // Only adapters that are up and not loopback are compared. The fastest one
                     // sets the hardware ceiling, and 0 remains when the enumeration throws.
-                    if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-                    if (ni.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
+                    if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                    if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
                     long spd = ni.Speed;
                     if (spd > maxSpeedBps)
                     {
@@ -1231,7 +1231,7 @@ namespace DraroLio.Services
             CheckStatus status = CheckStatus.Ok;
             ResultPriority priority = ResultPriority.Normal;
             SimpleConclusion simple = null;
-            var diagnosis = new System.Text.StringBuilder();
+            var diagnosis = new StringBuilder();
             
             // The branches are checked in this order and only the first match applies. Wired cable
             // or NIC problems are reported before Wi-Fi speed, total failure and the pass-rate
@@ -1428,16 +1428,16 @@ namespace DraroLio.Services
                         // short on small files.
                         while (measureSw.Elapsed.TotalMilliseconds < measure)
                         {
-                            System.Net.HttpWebResponse resp = null;
+                            HttpWebResponse resp = null;
                             Stream stream = null;
                             try
                             {
-                                var req = (System.Net.HttpWebRequest)WebRequest.Create(dlUrl);
+                                var req = (HttpWebRequest)WebRequest.Create(dlUrl);
                                 req.Method = "GET";
                                 req.Timeout = 5000;
                                 req.ReadWriteTimeout = 13000; // 给足余量，读大文件时避免 ReadWriteTimeout 提前断开
                                 req.UserAgent = "Mozilla/5.0 DraroLio/1.0";
-                                resp = (System.Net.HttpWebResponse)req.GetResponse();
+                                resp = (HttpWebResponse)req.GetResponse();
                                 stream = resp.GetResponseStream();
                                 int n;
                                 while ((n = stream.Read(buf, 0, buf.Length)) > 0)
@@ -1475,9 +1475,9 @@ namespace DraroLio.Services
                     long test = 0;
                     try
                     {
-                        var probeRequest = (System.Net.HttpWebRequest)WebRequest.Create(url);
+                        var probeRequest = (HttpWebRequest)WebRequest.Create(url);
                         probeRequest.Method = "GET"; probeRequest.Timeout = 5000; probeRequest.ReadWriteTimeout = 5000; probeRequest.UserAgent = "Mozilla/5.0 DraroLio/1.0";
-                        using (var probeResponse = (System.Net.HttpWebResponse)probeRequest.GetResponse())
+                        using (var probeResponse = (HttpWebResponse)probeRequest.GetResponse())
                         using (var probeStream = probeResponse.GetResponseStream())
                         {
                             var b = new byte[1024 * 1024]; int n;
@@ -1503,7 +1503,7 @@ namespace DraroLio.Services
                 int active = 6;
                 for (int t = 0; t < 6; t++)
                 {
-                    new System.Threading.Thread(() =>
+                    new Thread(() =>
                     {
                         try { worker(url); }
                         finally { if (Interlocked.Decrement(ref active) == 0) done.Set(); }
@@ -1533,21 +1533,21 @@ namespace DraroLio.Services
         private void Ipv6ConnectivityCheck()
         {
             // --- 1. 扫描本机全网卡的公网 IPv6 地址 ---
-            var allIpv6 = new System.Text.StringBuilder();
+            var allIpv6 = new StringBuilder();
             bool adapterIpv6Enabled = false;
             int adapterCount = 0;
             try
             {
                 // 遍历所有已启用 IPv6 的活动网卡，收集全局 IPv6 地址
-                var nis = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
+                var nis = NetworkInterface.GetAllNetworkInterfaces();
                 foreach (var ni in nis)
                 {
-                    if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up)
+                    if (ni.OperationalStatus != OperationalStatus.Up)
                         continue;
                     var props = ni.GetIPProperties();
                     foreach (var addr in props.UnicastAddresses)
                     {
-                        if (addr.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6)
+                        if (addr.Address.AddressFamily != AddressFamily.InterNetworkV6)
                             continue;
                         var ip = addr.Address.ToString();
                         // 过滤掉回环、链路本地(fe80开头)
@@ -1658,7 +1658,7 @@ namespace DraroLio.Services
         private void AppConnectivityCheck()
         {
             var endpoints = new[] { "www.douyin.com", "www.kuaishou.com", "www.bilibili.com", "www.taobao.com" };
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             int fail = 0;
             foreach (var ep in endpoints)
             {
@@ -1715,11 +1715,11 @@ namespace DraroLio.Services
             double pingLoss = 100;
             try
             {
-                var pinger = new System.Net.NetworkInformation.Ping();
+                var pinger = new Ping();
                 try
                 {
                     var reply = pinger.Send(host, 3000);
-                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    if (reply.Status == IPStatus.Success)
                     {
                         pingMs = reply.RoundtripTime;
                         pingLoss = 0;
@@ -1740,7 +1740,7 @@ namespace DraroLio.Services
             try
             {
                 var swTcp = System.Diagnostics.Stopwatch.StartNew();
-                using (var tcp = new System.Net.Sockets.TcpClient())
+                using (var tcp = new TcpClient())
                 {
                     var ar = tcp.BeginConnect(host, 443, null, null);
                     // Success needs both the wait to finish within 5 s and the socket to be
@@ -1776,14 +1776,14 @@ namespace DraroLio.Services
             try
             {
                 var swHttp = System.Diagnostics.Stopwatch.StartNew();
-                var req = (System.Net.HttpWebRequest)WebRequest.Create("https://" + host + "/");
+                var req = (HttpWebRequest)WebRequest.Create("https://" + host + "/");
                 req.Method = "GET";
                 req.Timeout = 10000;
                 req.ReadWriteTimeout = 10000;
                 req.UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) Chrome/120.0";
                 req.Accept = "text/html,application/xhtml+xml,*/*";
                 req.AllowAutoRedirect = true;
-                var resp = (System.Net.HttpWebResponse)req.GetResponse();
+                var resp = (HttpWebResponse)req.GetResponse();
                 try
                 {
                 httpStatus = (int)resp.StatusCode;
@@ -2087,7 +2087,7 @@ namespace DraroLio.Services
                 CheckStatus ontStat = CheckStatus.Info;
                 ResultPriority prio = ResultPriority.Normal;
                 SimpleConclusion conc = null;
-                var ospb = new System.Text.StringBuilder();
+                var ospb = new StringBuilder();
                 ospb.AppendLine("光猫地址：" + gwIp);
                 ospb.AppendLine("管理页可达：" + (ont.PageReachable ? "是" : "否"));
                 ospb.AppendLine("接收光功率：" + Blank(ont.RxPower));
@@ -2148,7 +2148,7 @@ namespace DraroLio.Services
                 {
                     CheckStatus wStat = CheckStatus.Ok;
                     SimpleConclusion wConc = null;
-                    var wpb = new System.Text.StringBuilder();
+                    var wpb = new StringBuilder();
                     wpb.AppendLine("SSID：" + wifi.Ssid);
                     wpb.AppendLine("BSSID：" + wifi.Bssid);
                     wpb.AppendLine("PHY 类型：" + wifi.PhyType);
@@ -2180,7 +2180,7 @@ namespace DraroLio.Services
             try
             {
                 var drivers = AdvancedChecks.GetDriverInfos();
-                var dsb = new System.Text.StringBuilder();
+                var dsb = new StringBuilder();
                 bool anyStale = false;
                 foreach (var d in drivers)
                 {
@@ -2209,7 +2209,7 @@ namespace DraroLio.Services
                 // A VPN process clue alone gives a warning, but the summary text only mentions a
                 // proxy or VPN adapter.
                 CheckStatus pStat = (proxy.ProxyEnabled || proxy.VpnAdapters.Count > 0 || proxy.VpnProcessClues.Count > 0) ? CheckStatus.Warning : CheckStatus.Ok;
-                var psb = new System.Text.StringBuilder();
+                var psb = new StringBuilder();
                 psb.AppendLine("系统代理：" + (proxy.ProxyEnabled ? "开启 " + proxy.ProxyServer : "未开启"));
                 if (!string.IsNullOrEmpty(proxy.AutoConfigUrl)) psb.AppendLine("自动配置 URL：" + proxy.AutoConfigUrl);
                 psb.AppendLine("VPN/虚拟网卡：" + (proxy.VpnAdapters.Count == 0 ? "未发现" : string.Join("; ", proxy.VpnAdapters.ToArray())));
@@ -2256,7 +2256,7 @@ namespace DraroLio.Services
                 "live.douyin.com", "www.kuaishou.com", "www.bilibili.com",
                 "live.huawei.com", "www.huya.com", "www.douyu.com", "live.taobao.com", "live.jd.com"
             };
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("===== 直播平台连通性检测 =====");
             int failed = 0;
             foreach (var host in platforms)
@@ -2328,7 +2328,7 @@ namespace DraroLio.Services
             var ps = new PingStats();
             ps.Target = target;
             ps.Sent = count;
-            var raw = new System.Text.StringBuilder();
+            var raw = new StringBuilder();
             using (var ping = new Ping())
             {
                 for (int i = 0; i < count; i++)
@@ -2351,7 +2351,7 @@ namespace DraroLio.Services
                     // The delay runs only between pings, never after the last one. A run takes
                     // about count × delayMs plus the reply times, so 25 pings at 120 ms add about
                     // 2.9 s of sleeping.
-                    if (i < count - 1) System.Threading.Thread.Sleep(delayMs);
+                    if (i < count - 1) Thread.Sleep(delayMs);
                 }
             }
             // With no successful reply, Min, Max, Avg and Jitter keep their defaults. Callers that

@@ -523,7 +523,7 @@ namespace DraroLio.Services
             // fails.
             if (result.Success && result.Apply != null && !string.IsNullOrEmpty(chosenPrimary) && result.Apply.AppliedAdapters != null && result.Apply.AppliedAdapters.Count > 0)
             {
-                System.Text.StringBuilder aliasLits = new System.Text.StringBuilder("@(");
+                StringBuilder aliasLits = new StringBuilder("@(");
                 for (int i = 0; i < result.Apply.AppliedAdapters.Count; i++)
                 {
                     if (i > 0) aliasLits.Append(",");
@@ -551,7 +551,7 @@ namespace DraroLio.Services
                         int allMatched = 0;
                         int total = 0;
                         int errCount = 0;
-                        System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                        StringBuilder sb = new StringBuilder();
                         foreach (System.Collections.Generic.Dictionary<string, object> row in rows)
                         {
                             string a = Convert.ToString(row["Alias"]);
