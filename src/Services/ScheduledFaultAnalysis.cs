@@ -383,8 +383,8 @@ namespace DraroLio.Services
             {
                 if (string.IsNullOrWhiteSpace(t) || t.IndexOf("未发现", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.IndexOf("查询为空", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("扫描失败", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                if (t.IndexOf("备份", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("同步", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    t.IndexOf("upload", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("下载", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                // HotTaskKeywords already holds 备份, 同步 and upload; 下载 is counted here too.
+                if (t.IndexOf("下载", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     HotTaskKeywords.Any(k => t.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0))
                 { taskFound = true; break; }
             }
