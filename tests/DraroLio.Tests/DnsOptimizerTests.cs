@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DraroLio.Services;
@@ -71,9 +70,9 @@ namespace DraroLio.Tests
             DnsOptimizerService.RemoveServer("10.77.0.1");
             var form = new DnsOptimizerForm();
             form.Show();
-            ListView list = (ListView)typeof(DnsOptimizerForm).GetField("_lvDns", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            ListView list = Host.Field<ListView>(form, "_lvDns");
             list.Items[0].Selected = true;
-            ((Button)typeof(DnsOptimizerForm).GetField("_btnTestSel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
+            Host.Field<Button>(form, "_btnTestSel").PerformClick();
             form.Close();
             Assert.True(form.IsDisposed);
             Assert.True(Host.PumpUntil(() => DnsOptimizerService.GetServers()[0].FailCount > 0, 60));

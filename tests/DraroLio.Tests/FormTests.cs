@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using DraroLio;
 using DraroLio.Services;
@@ -11,11 +10,6 @@ namespace DraroLio.Tests
 {
     public class FormTests
     {
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
         [Fact]
         public void StartWarnsOfSuspiciousFilesBesideTheProgram()
         {
@@ -37,8 +31,8 @@ namespace DraroLio.Tests
             using (var tour = new IntroTourForm())
             {
                 tour.Show();
-                Button next = Field<Button>(tour, "_btnNext"), prev = Field<Button>(tour, "_btnPrev");
-                Label step = Field<Label>(tour, "_lblStep");
+                Button next = Host.Field<Button>(tour, "_btnNext"), prev = Host.Field<Button>(tour, "_btnPrev");
+                Label step = Host.Field<Label>(tour, "_lblStep");
                 Assert.Equal("导览 1 / 7", step.Text);
                 Assert.False(prev.Enabled);
                 for (int i = 0; i < 6; i++) next.PerformClick();
@@ -47,7 +41,7 @@ namespace DraroLio.Tests
                 prev.PerformClick();
                 Assert.Equal("导览 6 / 7", step.Text);
                 Assert.False(IntroTourForm.HasToured());
-                Field<Button>(tour, "_btnSkip").PerformClick();
+                Host.Field<Button>(tour, "_btnSkip").PerformClick();
             }
             Assert.True(IntroTourForm.HasToured());
         }
@@ -60,18 +54,18 @@ namespace DraroLio.Tests
             using (var main = new MainForm())
             {
                 main.Show();
-                Field<Button>(main, "_btnSimpleMode").PerformClick();
-                var simple = Field<Form>(main, "_embeddedForm") as SimpleDiagForm;
+                Host.Field<Button>(main, "_btnSimpleMode").PerformClick();
+                var simple = Host.Field<Form>(main, "_embeddedForm") as SimpleDiagForm;
                 Assert.NotNull(simple);
-                Field<Button>(simple, "_btnStart").PerformClick();
-                Assert.True(Host.PumpUntil(() => Field<Button>(simple, "_btnReport").Enabled, 400), "simple-mode detection did not finish");
+                Host.Field<Button>(simple, "_btnStart").PerformClick();
+                Assert.True(Host.PumpUntil(() => Host.Field<Button>(simple, "_btnReport").Enabled, 400), "simple-mode detection did not finish");
                 List<DiagnosticResult> found = simple.GetResultsSnapshot();
                 Assert.Contains(found, r => r.Module == "本机网络" && r.Name == "网络配置快照");
-                Assert.StartsWith("检测完成：共 " + found.Count + " 项", Field<Label>(simple, "_lblStatus").Text);
+                Assert.StartsWith("检测完成：共 " + found.Count + " 项", Host.Field<Label>(simple, "_lblStatus").Text);
 
-                Field<Button>(main, "_btnBackToDiag").PerformClick();
-                Assert.Null(Field<Form>(main, "_embeddedForm"));
-                Assert.Equal(found.Count, Field<ListView>(main, "_list").Items.Count);
+                Host.Field<Button>(main, "_btnBackToDiag").PerformClick();
+                Assert.Null(Host.Field<Form>(main, "_embeddedForm"));
+                Assert.Equal(found.Count, Host.Field<ListView>(main, "_list").Items.Count);
             }
         }
     }

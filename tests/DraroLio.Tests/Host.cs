@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DraroLio;
@@ -89,6 +90,12 @@ namespace DraroLio.Tests
         public static DiagnosticResult Row(List<DiagnosticResult> results, string module, string name)
         {
             return results.Find(r => r.Module == module && r.Name == name);
+        }
+
+        /// <summary>A private instance field of a form, as the form itself holds it.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         /// <summary>Runs the message loop until the condition holds or the time is up.</summary>
